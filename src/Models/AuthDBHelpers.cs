@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using NationalInstruments.Security.Authentication.Client;
 
 namespace JallaVik.Models
@@ -93,10 +94,9 @@ namespace JallaVik.Models
 
                 if (res == Constants.INVALID_ID)
                 {
-                    // A one-entry right half always reports no gap, so a gap between center and
-                    // last is checked here. E.g. 3,4,6: the left half 3,4 has none, then 4+1 < 6
-                    // gives 5.
-                    if (center + 1 == last && ids[center] + 1 < ids[last])
+                    // Neither half sees the gap between center and center+1, so it is checked
+                    // here. E.g. 3,4,6: the left half 3,4 has none, then 4+1 < 6 gives 5.
+                    if (ids[center] + 1 < ids[center + 1])
                     {
                         return (ushort)(ids[center] + 1);
                     }
@@ -145,6 +145,18 @@ namespace JallaVik.Models
             return "";
         }
 
+        /// <summary>
+        /// An empty name is replaced by a generated one. The item gets the first free ID of the
+        /// collection but is not added to it.
+        /// </summary>
+        static public DerivedT NewItem<DerivedT, BaseT>(string name, Collection<BaseT> collection) where DerivedT : BaseT, new() where BaseT : Principal, new()
+        {
+            DerivedT item = new DerivedT();
+            item.Name = string.IsNullOrEmpty(name) ? FindNewName(NewNamePrefix(item), collection) : name;
+            item.ID = FindFirstAvailableID(collection.Select(i => i.ID).OrderBy(id => id).ToArray());
+            return item;
+        }
+
         static public DerivedT NewItem<DerivedT, BaseT>(Collection<BaseT> collection) where DerivedT : BaseT, new() where BaseT : Principal, new()
         {
             return NewItem<DerivedT, BaseT>("", collection);
@@ -164,7 +176,7 @@ namespace JallaVik.Models
             UserT newUser = NewItem<UserT, User>(name, allUsers);
 
             newUser.Comments = "";
-            newUser.PasswordHash = NIAuthenticator.GetPasswordHash(newUser.Name, @"");
+            newUser.PasswordHash = NIAuthenticator.GetPasswordHash(newUser.Name, password);
             DateTime dtNow = System.DateTime.UtcNow;
             // LastChanged holds whole seconds since the Unix epoch in UTC; the cast truncates, so
             // 59.9 s gives 59.
