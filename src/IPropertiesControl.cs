@@ -22,6 +22,19 @@ namespace JallaVik
     /// <param name="args">The error event args</param>
     public delegate void OnErrorEventHandler(object sender, OnErrorEventArgs args);
 
+    /// <summary>
+    /// The message of an error that a properties control reports.
+    /// </summary>
+    public class OnErrorEventArgs : System.EventArgs
+    {
+        public OnErrorEventArgs(string errorMsg)
+        {
+            ErrorMsg = errorMsg;
+        }
+
+        public string ErrorMsg { get; private set; }
+    }
+
 
     /// <summary>
     /// Generic encapsulation of sub-properties controls. All sub-properties controls implement this interface.

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
-using ni.auth.client;
+using NationalInstruments.Security.Authentication.Client;
 
 namespace JallaVik
 {

@@ -186,6 +186,7 @@ namespace JallaVik
 
             NIAuthenticator.Instance.LoginCompleted += NIAuth_LoginCompleted;
             NIAuthenticator.Instance.LogoutCompleted += NIAuth_LogoutCompleted;
+            NIAuthenticator.Instance.PermissionsChanged += NIAuth_PermissionsChanged;
 
             _db = new AuthDB();
         }
@@ -341,6 +342,18 @@ namespace JallaVik
             _Dirty = true;
         }
 
+        private void Props_OnError(object sender, OnErrorEventArgs args)
+        {
+            ErrorMessageText = args.ErrorMsg;
+            ErrorMessageVisibility = Visibility.Visible;
+        }
+
+        private void Props_ErrorResolved(object sender, EventArgs args)
+        {
+            ErrorMessageVisibility = Visibility.Collapsed;
+            ErrorMessageText = "";
+        }
+
         private void UserProperties_PasswordChanged(object sender, UserProperties.PasswordChangedEventArgs e)
         {
             // Each user is kept once per name, ignoring case, and is reloaded after a successful
@@ -411,7 +424,7 @@ namespace JallaVik
         /// revert. In full view it is the reload after a password change, and only LastChanged is
         /// copied, so other unsaved edits in the list stay.
         /// </summary>
-        private void DBGetUserCompleted(object sender, GetUserCompletedEventArgs e)
+        private void DBGetUserCompleted(object sender, Models.GetUserCompletedEventArgs e)
         {
             if (_singleUserView)
             {
@@ -426,7 +439,7 @@ namespace JallaVik
                         _passwordChangedUsers.Clear();
                     }
 
-                    _SingleUserProperties.Init(e.User, false, HasGetDB, HasSetDB, _db.DB);
+                    _SingleUserProperties.Init(e.User, HasGetDB, HasSetDB, false, _db.DB);
                     _Dirty = false;
                 });
             }
@@ -717,6 +730,22 @@ namespace JallaVik
         {
             RemoveSelectedItemsFromListBox(_UsersList, UsersList_SelectionChanged,
                 _db.DB.Users, (string name) => _db.DB.RemoveUser(name));
+        }
+
+        /// <summary>
+        /// Removes the selected items by name, with the list's SelectionChanged handler detached
+        /// meanwhile, then selects the first item left so that the panel and Remove follow.
+        /// </summary>
+        private void RemoveSelectedItemsFromListBox<PrincipalT>(ListBox listbox, SelectionChangedEventHandler selectionChanged,
+            IList<PrincipalT> items, Action<string> remove) where PrincipalT : Principal
+        {
+            listbox.SelectionChanged -= selectionChanged;
+            foreach (PrincipalT p in listbox.SelectedItems.Cast<PrincipalT>().ToList())
+            {
+                remove(p.Name);
+            }
+            listbox.SelectionChanged += selectionChanged;
+            listbox.SelectedItem = items.FirstOrDefault();
         }
 
         private void AddPermission_Click(object sender, RoutedEventArgs e)
