@@ -30,15 +30,13 @@ namespace JallaVik.Tests
         [Fact]
         public void NewItem_GeneratesANameNotTakenIgnoringCase()
         {
-            Collection<User> users = new Collection<User>();
-            for (int i = 0; i < 3; i++)
-            {
-                users.Add(AuthDBHelpers.NewItem<User, User>(users));
-                users.Add(new User { Name = users.Last().Name.ToUpperInvariant().Replace("9", "0") + "1", ID = 100 });
-            }
+            Collection<User> users = new Collection<User>(Enumerable.Range(0, 50).Select(i => new User { Name = "NEWUSER" + i, ID = (ushort)i }).ToList());
 
-            Assert.Equal(users.Count, users.Select(u => u.Name.ToLowerInvariant()).Distinct().Count());
-            Assert.True(users.Where(u => u.ID != 100).All(u => u.Name.StartsWith(Constants.NEWUSERNAME_PREFIX)));
+            User user = AuthDBHelpers.NewItem<User, User>(users);
+
+            Assert.StartsWith(Constants.NEWUSERNAME_PREFIX, user.Name);
+            Assert.Equal(-1, AuthDBHelpers.SearchByName(user.Name, users));
+            Assert.Equal(50, user.ID);
         }
 
         [Fact]
