@@ -1,14 +1,40 @@
 // Stand-in for the records of the device's auth client library (NationalInstruments.Security.
-// Authentication.Client), which can't be had here: the members that the program calls, as plain data.
+// Authentication.Client), which can't be had here: the members that the program calls, as plain data
+// that tells its bindings of a rename.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Net;
 
 namespace NationalInstruments.Security.Authentication.Client
 {
-    public class Principal
+    public class Principal : INotifyPropertyChanged
     {
-        public string Name { get; set; }
+        private string _name;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// Tells the bindings of a rename.
+        /// </summary>
+        public string Name
+        {
+            get { return _name; }
+            set
+            {
+                if (_name == value)
+                {
+                    return;
+                }
+                _name = value;
+                PropertyChangedEventHandler handler = PropertyChanged;
+                if (handler != null)
+                {
+                    handler(this, new PropertyChangedEventArgs("Name"));
+                }
+            }
+        }
+
         public ushort ID { get; set; }
         public bool BuiltIn { get; set; }
 
@@ -17,7 +43,9 @@ namespace NationalInstruments.Security.Authentication.Client
         /// </summary>
         internal virtual Principal Copy()
         {
-            return (Principal)MemberwiseClone();
+            Principal copy = (Principal)MemberwiseClone();
+            copy.PropertyChanged = null;
+            return copy;
         }
     }
 
