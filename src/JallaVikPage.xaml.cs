@@ -240,7 +240,7 @@ namespace JallaVik
                             {
                                 try
                                 {
-                                    req.EndGetResponse(ar2);
+                                    req.EndGetResponse(ar2).Close();
                                 }
                                 catch (Exception) { } // RCOSALP-342: .NET throws a WebExpcetion whenever login is invalid. Eat it
                                 // The response callback is not on the UI thread, so the follow-up
@@ -383,13 +383,13 @@ namespace JallaVik
             Dispatcher.BeginInvoke(() =>
             {
                 // The lock is shared with navigation, so the _isCurrentPage check and _needUpdate
-                // stay consistent. If the page is not shown, the refresh waits for the next
-                // OnNavigatedTo.
+                // stay consistent. If the page is not shown, or AuthDB has no DB yet, the refresh
+                // waits for the next OnNavigatedTo.
                 lock (_syncUpdate)
                 {
                     InitPerms(NIAuthenticator.Instance.Permissions);
 
-                    if (_isCurrentPage)
+                    if (_isCurrentPage && !_firstView)
                     {
                             UpdateView();
                     }
@@ -409,7 +409,7 @@ namespace JallaVik
                 {
                     InitPerms(NIAuthenticator.Instance.Permissions);
 
-                    if (_isCurrentPage)
+                    if (_isCurrentPage && !_firstView)
                     {
                             UpdateView();
                     }
@@ -422,7 +422,7 @@ namespace JallaVik
         /// <summary>
         /// There are two cases. In single-user view the reply fills the form, as after a refresh or
         /// revert. In full view it is the reload after a password change, and only LastChanged is
-        /// copied, so other unsaved edits in the list stay.
+        /// copied, so other unsaved edits in the list stay. A failed reply changes nothing.
         /// </summary>
         private void DBGetUserCompleted(object sender, Models.GetUserCompletedEventArgs e)
         {
@@ -432,18 +432,25 @@ namespace JallaVik
                 {
                     _waitDlg.Close();
 
-                    if (_reverting)
+                    // On failure the form is left as it was.
+                    if (e.Code != HttpStatusCode.OK)
+                        MessageBox.Show(string.Format(StringLibrary.ErrorRetrievingDBStr, e.Code),
+                            StringLibrary.ErrorStr, MessageBoxButton.OK);
+                    else
                     {
-                        _reverting = false;
-                        _loggedInUserPasswdChanged = _logoutRequired = false;
-                        _passwordChangedUsers.Clear();
-                    }
+                        if (_reverting)
+                        {
+                            _reverting = false;
+                            _loggedInUserPasswdChanged = _logoutRequired = false;
+                            _passwordChangedUsers.Clear();
+                        }
 
-                    _SingleUserProperties.Init(e.User, HasGetDB, HasSetDB, false, _db.DB);
-                    _Dirty = false;
+                        _SingleUserProperties.Init(e.User, HasGetDB, HasSetDB, false, _db.DB);
+                        _Dirty = false;
+                    }
                 });
             }
-            else if (HasGetDB)
+            else if (HasGetDB && e.Code == HttpStatusCode.OK)
             {
                 Dispatcher.BeginInvoke(() =>
                 {
@@ -477,7 +484,7 @@ namespace JallaVik
                 {
                     InitPerms(args.Permissions);
 
-                    if (_isCurrentPage)
+                    if (_isCurrentPage && !_firstView)
                     {
                         UpdateView();
                     }
@@ -578,8 +585,17 @@ namespace JallaVik
                             }
                             else
                             {
-                                MessageBox.Show(string.Format(StringLibrary.ErrorRetrievingDBStr, code),
-                                    StringLibrary.ErrorStr, MessageBoxButton.OK);
+                                // This callback runs on its own thread. Init is tried again on the
+                                // next navigation.
+                                Dispatcher.BeginInvoke(() =>
+                                {
+                                    lock (_syncUpdate)
+                                    {
+                                        _needUpdate = true;
+                                    }
+                                    MessageBox.Show(string.Format(StringLibrary.ErrorRetrievingDBStr, code),
+                                        StringLibrary.ErrorStr, MessageBoxButton.OK);
+                                });
                             }
                         });
                     }
@@ -971,6 +987,7 @@ namespace JallaVik
                 NIAuthenticator.Instance.LogoutAsync();
                 _logoutRequired = false;
                 _loggedInUserPasswdChanged = false;
+                _passwordChangedUsers.Clear();
             }
             else
             {

@@ -311,7 +311,7 @@ namespace JallaVik
                 }
             }
             // Runs even when the request failed. In the own-account branch, the callback then
-            // indexes _users for a user that may not have been added.
+            // finds no user in _users and only reopens the gate.
             if (_opsCallback != null)
                 _opsCallback();
         }
@@ -361,7 +361,7 @@ namespace JallaVik
                                 req.BeginGetResponse(ar2 =>
                                 {
                                     // We don't care about the response other than it was sent
-                                    try { req.EndGetResponse(ar2); }
+                                    try { req.EndGetResponse(ar2).Close(); }
                                     catch (Exception) { }
 
                                     // Logout or refresh waits until this post has finished.
@@ -611,6 +611,13 @@ namespace JallaVik
                 {
                     Dispatcher.BeginInvoke(() =>
                     {
+                        // The request failed and added no user: there is nothing to show, and the
+                        // gate is reopened for a later reload.
+                        if (!_users.ContainsKey(NIAuthenticator.Instance.Username))
+                        {
+                            _opInProgress = 0;
+                            return;
+                        }
                         _AddUserBtn.IsEnabled = false;
                         _AddPermissionBtn.IsEnabled = false;
                         _RemoveBtn.IsEnabled = false;
@@ -679,9 +686,8 @@ namespace JallaVik
             UInt16 ret = FindFirstAvailableIDHelper(first, mid, ids);
             if (ret == Constants.INVALID_ID)
             {
-                // The gap between mid and a single right-hand element is checked directly, because
-                // a one-element range never reports a hole.
-                if (mid + 1 == last && ids[mid] + 1 < ids[last])
+                // Neither half sees the gap between mid and mid+1, so it is checked directly.
+                if (ids[mid] + 1 < ids[mid + 1])
                 {
                     ret = (UInt16)(ids[mid] + 1);
                 }
@@ -951,8 +957,9 @@ namespace JallaVik
         #region Add Principal UI Event handlers
 
         /// <summary>
-        /// Delete aborts entirely if any selected item is built in. Enter opens a properties tab
-        /// for each selected item.
+        /// Delete aborts entirely without setdb, or if any selected item is built in or the signed-in
+        /// user, the same rules as the Remove button. Enter opens a properties tab for each
+        /// selected item.
         /// </summary>
         private void Grid_KeyUp(object sender, KeyEventArgs e)
         {
@@ -961,8 +968,9 @@ namespace JallaVik
             {
                 foreach (Principal p in _selectedGrid.SelectedItems)
                 {
-                    // Can't remove built-ins
-                    if (p.BuiltIn)
+                    // Can't remove built-ins or the signed-in user, nor anything without setdb
+                    if (p.BuiltIn || !HasSetDBPerm || (p is User &&
+                        p.Name.Equals(NIAuthenticator.Instance.Username, StringComparison.InvariantCultureIgnoreCase)))
                         return; 
                 }
                 DeleteSelectedItems();
@@ -1356,7 +1364,7 @@ namespace JallaVik
                 }
 
                 // the following assumes permission properties cannot grant authenticate service permission
-                _logoutRequired = (wasMember != GetUserAggregatePermissions(NIAuthenticator.Instance.Username).Contains(p,
+                _logoutRequired |= (wasMember != GetUserAggregatePermissions(NIAuthenticator.Instance.Username).Contains(p,
                             new _PermissionComparer()));
 
                 return p;

@@ -13,7 +13,8 @@ namespace NationalInstruments.Security.Authentication.Client
     public static class AuthService
     {
         /// <summary>
-        /// The device's database format, "12.0" or "11.5". Reset starts the device in it.
+        /// The device's database format, "12.0" or "11.5"; any other is a device without the auth
+        /// service, which answers every call NotFound. Reset starts the device in it.
         /// </summary>
         public static string Format = "12.0";
 
@@ -90,12 +91,13 @@ namespace NationalInstruments.Security.Authentication.Client
         }
 
         /// <summary>
-        /// An 11.5 device doesn't know the newer calls; nobody logged in may do nothing; a user may
-        /// always reach their own record (own), anything else needs the right.
+        /// An 11.5 device doesn't know the newer calls, nor another device any; nobody logged in may
+        /// do nothing; a user may always reach their own record (own), anything else needs the
+        /// right.
         /// </summary>
         private static HttpStatusCode Check(string caller, bool newerCall, string right, string own)
         {
-            if (newerCall && !IsFormat12)
+            if ((newerCall || Format != "11.5") && !IsFormat12)
             {
                 return HttpStatusCode.NotFound;
             }

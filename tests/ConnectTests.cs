@@ -27,6 +27,19 @@ namespace JallaVik.Tests
             Assert.Equal(2, db.Permissions.Count);
         }
 
+        [Fact]
+        public void AfterAFailedInit_InitAgainConnects()
+        {
+            AuthService.Format = "none";
+            Device.Login(Constants.ADMIN_NAME, "");
+            AuthDB db = Device.Connect(HttpStatusCode.NotFound);
+            AuthService.Format = "12.0";
+            AuthService.Reset();
+
+            Assert.Equal(HttpStatusCode.OK, Device.Await<HttpStatusCode>(done => db.BeginInit(null, ar => done(db.EndInit(ar)))));
+            Assert.Equal(AuthDBVersion.Version_12_0, db.DB.Version);
+        }
+
         [Theory]
         [InlineData("12.0", AuthDBVersion.Version_12_0)]
         [InlineData("11.5", AuthDBVersion.Version_11_5)]

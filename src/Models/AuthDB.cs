@@ -12,8 +12,6 @@ namespace JallaVik.Models
 
         public AuthDB ()
         {
-            _db_11_5.RefreshCompleted += RefreshCompleted_11_5;
-            _db_12_0.RefreshCompleted += RefreshCompleted_12_0;
         }
 
         public IAuthDB DB { get; private set; }
@@ -35,6 +33,11 @@ namespace JallaVik.Models
         {
             // Token becomes AsyncState; Code starts as OK until a handler overwrites it.
             var ar = new InitAsyncResult() { IsCompletedInternal = false, Code = HttpStatusCode.OK, State = token };
+
+            // Attached on each init, because both are detached once an init ends, so a retry
+            // after a failed init is answered too.
+            _db_11_5.RefreshCompleted += RefreshCompleted_11_5;
+            _db_12_0.RefreshCompleted += RefreshCompleted_12_0;
 
             _db_12_0.RefreshAsync(ar);
 
@@ -86,7 +89,7 @@ namespace JallaVik.Models
             }
 
             // Both handlers are detached after the 11.5 attempt whatever its outcome, so a later
-            // refresh on either database no longer reaches this object.
+            // refresh on either database no longer reaches this object until BeginInit runs again.
             _db_12_0.RefreshCompleted -= RefreshCompleted_12_0;
             _db_11_5.RefreshCompleted -= RefreshCompleted_11_5;
             
