@@ -36,7 +36,7 @@ namespace JallaVik.Tests
             AuthService.Format = "12.0";
             AuthService.Reset();
 
-            Assert.Equal(HttpStatusCode.OK, Device.Await<HttpStatusCode>(done => db.BeginInit(null, ar => done(db.EndInit(ar)))));
+            Device.Init(db, HttpStatusCode.OK);
             Assert.Equal(AuthDBVersion.Version_12_0, db.DB.Version);
         }
 

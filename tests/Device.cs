@@ -39,7 +39,11 @@ namespace JallaVik.Tests
 
         public static AuthDB Connect(HttpStatusCode expected)
         {
-            AuthDB db = new AuthDB();
+            return Init(new AuthDB(), expected);
+        }
+
+        public static AuthDB Init(AuthDB db, HttpStatusCode expected)
+        {
             Assert.Equal(expected, Await<HttpStatusCode>(done => db.BeginInit(null, ar => done(db.EndInit(ar)))));
             return db;
         }
