@@ -71,7 +71,7 @@ namespace JallaVik.Models
                 var a = args.Token as InitAsyncResult;
                 a.Code = args.Code;
                 a.IsCompletedInternal = true;
-                (a.WaitHandleInternal as EventWaitHandle).Set();
+                a.WaitHandleInternal.Set();
             }
             else
             {
@@ -96,7 +96,7 @@ namespace JallaVik.Models
             var a = args.Token as InitAsyncResult;
             a.Code = args.Code;
             a.IsCompletedInternal = true;
-            (a.WaitHandleInternal as EventWaitHandle).Set();
+            a.WaitHandleInternal.Set();
         }
     }
 }
