@@ -114,7 +114,7 @@ namespace JallaVik.Models
         {
             if (ids.Length == 0)
             {
-                return (ushort)0;
+                return 0;
             }
             ushort res = FindFirstAvailableIDHelper(0, ids.Length - 1, ids);
             if (res == Constants.INVALID_ID)
@@ -122,7 +122,7 @@ namespace JallaVik.Models
                 // With no gap found, take one below the smallest id if that is above 0, else one
                 // above the largest: 3,4,5 give 2 and 0,1,2 give 3. With 65535 or more ids,
                 // INVALID_ID is returned.
-                if (ids.Length < 65535)
+                if (ids.Length < ushort.MaxValue)
                 {
                     return (ushort)((ids[0] > 0) ? (ids[0] - 1) : (ids[ids.Length - 1] + 1));
                 }
@@ -177,11 +177,9 @@ namespace JallaVik.Models
 
             newUser.Comments = "";
             newUser.PasswordHash = NIAuthenticator.GetPasswordHash(newUser.Name, password);
-            DateTime dtNow = System.DateTime.UtcNow;
             // LastChanged holds whole seconds since the Unix epoch in UTC; the cast truncates, so
             // 59.9 s gives 59.
-            TimeSpan tsSince = dtNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
-            newUser.LastChanged = (long)tsSince.TotalSeconds;
+            newUser.LastChanged = (long)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
             allUsers.Add(newUser);
 
             // GrantPermissions reads user.Permissions, so this must be assigned first.
