@@ -131,8 +131,8 @@ namespace JallaVik
             {
                 // Each byte becomes two lowercase hex digits, high nibble first; 0x3A gives "3a",
                 // so the result is always 32 characters.
-                strReturn += kHexChars[(int)(b >> 4) & 0xF];
-                strReturn += kHexChars[(int)b & 0xF];
+                strReturn += kHexChars[(b >> 4) & 0xF];
+                strReturn += kHexChars[b & 0xF];
             }
             return strReturn;
         }
