@@ -242,7 +242,7 @@ namespace JallaVik
                                 {
                                     req.EndGetResponse(ar2).Close();
                                 }
-                                catch (Exception) { } // RCOSALP-342: .NET throws a WebExpcetion whenever login is invalid. Eat it
+                                catch (Exception) { } // RCOSALP-342: .NET throws a WebException whenever login is invalid. Eat it
                                 // The response callback is not on the UI thread, so the follow-up
                                 // is marshaled back to it.
                                 Dispatcher.BeginInvoke(delegate() { LogoutOrUpdateUserInfo(); });

@@ -1000,7 +1000,7 @@ namespace JallaVik
                 PasswordHash = "",
                 Permissions = new PermissionStringSequence(),
                 Comments = "",
-                LastChanged = (Int64)(UInt32)((TimeSpan)(DateTime.UtcNow - new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc))).TotalSeconds,
+                LastChanged = (Int64)(UInt32)(DateTime.UtcNow - new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds,
                 Name = FindNewName(_NEW_USER_STR, ref _newUserNumber, _users)
             };
             // Computed after the name is chosen, because the hash depends on the user name.
@@ -1377,12 +1377,12 @@ namespace JallaVik
         /// </summary>
         private bool HasGetDBPerm
         {
-            get { return !((Convert.ToInt32(_effectivePermissions) & ((int)Permissions.kGetDB)) == 0); }
+            get { return !((_effectivePermissions & ((int)Permissions.kGetDB)) == 0); }
         }
 
         private bool HasSetDBPerm
         {
-            get { return !((Convert.ToInt32(_effectivePermissions) & ((int)Permissions.kSetDB)) == 0); }
+            get { return !((_effectivePermissions & ((int)Permissions.kSetDB)) == 0); }
         }
 
         /// <summary>
