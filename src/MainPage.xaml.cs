@@ -963,13 +963,14 @@ namespace JallaVik
         /// </summary>
         private void Grid_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Delete &&
+            // Nothing is removed without setdb.
+            if (e.Key == Key.Delete && HasSetDBPerm &&
                 _selectedGrid.SelectedItems.Count > 0)
             {
                 foreach (Principal p in _selectedGrid.SelectedItems)
                 {
-                    // Can't remove built-ins or the signed-in user, nor anything without setdb
-                    if (p.BuiltIn || !HasSetDBPerm || (p is User &&
+                    // Can't remove built-ins or the signed-in user
+                    if (p.BuiltIn || (p is User &&
                         p.Name.Equals(NIAuthenticator.Instance.Username, StringComparison.InvariantCultureIgnoreCase)))
                         return; 
                 }
